@@ -1,0 +1,7 @@
+using BepInEx;
+using HarmonyLib;
+
+namespace BetterTrader
+{
+    public enum ItemElementTypes { Trader, Player }
+}
