@@ -191,7 +191,7 @@ namespace BetterTrader
                     itemElements.Add(itemElement);
 
                     hasItemToRepair = hasItemToRepair || traderItem.itemDrop.m_itemData.m_shared.m_canBeReparied ? true : hasItemToRepair;
-                    if (traderItem.itemDrop.m_itemData.m_shared.m_canBeReparied && traderItem.itemDrop.m_itemData.m_durability < traderItem.itemDrop.m_itemData.m_shared.m_maxDurability)
+                    if (traderItem.itemDrop.m_itemData.m_shared.m_canBeReparied && item.m_durability < traderItem.itemDrop.m_itemData.m_shared.m_maxDurability)
                         repairAllCost += traderItem.configEntries.TryGetValue("repaircost", out var repairCost) ? (int)repairCost.BoxedValue : 0;
                 }
             }
