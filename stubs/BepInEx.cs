@@ -67,9 +67,12 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T> { BoxedValue = defaultValue, DefaultValue = defaultValue };
             if (values.TryGetValue(key, out string text))
                 entry.BoxedValue = Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
-            values[key] = Convert.ToString(entry.BoxedValue, CultureInfo.InvariantCulture);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllLines(path, sections.SelectMany(pair => new[] { "[" + pair.Key + "]" }.Concat(pair.Value.Select(value => value.Key + " = " + value.Value)).Concat(new[] { "" })));
+            else
+            {
+                values[key] = Convert.ToString(defaultValue, CultureInfo.InvariantCulture);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllLines(path, sections.SelectMany(pair => new[] { "[" + pair.Key + "]" }.Concat(pair.Value.Select(value => value.Key + " = " + value.Value)).Concat(new[] { "" })));
+            }
             return entry;
         }
     }
