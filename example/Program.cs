@@ -1,5 +1,4 @@
-// The host's part: BepInEx's loader, a small Valheim world, Unity's frame (one StoreGui.Update after each command)
-// and the player's hands (one command a line from standard input). It prints the store after each command.
+// The host: BepInEx's loader, a small Valheim world, and Unity's frame (one StoreGui.Update) after each typed command.
 using System;
 using System.Linq;
 using System.Reflection;
