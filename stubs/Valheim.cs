@@ -166,7 +166,6 @@ public class Trader : MonoBehaviour
     public class TradeItem
     {
         public ItemDrop m_prefab;
-        public int m_price;
     }
 
     public void Start() { }

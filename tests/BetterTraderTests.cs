@@ -52,6 +52,9 @@ public class BetterTraderTests
         GeneralConfigurations["Consumable"].BoxedValue = true;
         Assert.Equal(new[] { "Wood", "Amber", "Bronzesword", "Ruby", "Silvernecklace" }, Rows(TraderItemElementUIListView));
         Assert.DoesNotContain("Honey", Rows(PlayerItemElementUIListView));
+        GeneralConfigurations["TraderPriceFluctuationScale"].BoxedValue = 100f;
+        shouldFluctuateTraderPrices = true;
+        Assert.DoesNotContain("Ruby x1 150c", Run("open"));
     }
 
     [Fact]

@@ -229,11 +229,11 @@ namespace BetterTrader
             float fluctuationScale = (float)GeneralConfigurations["TraderPriceFluctuationScale"].BoxedValue;
             for (int i = 0; i < trader.m_items.Count; i++)
             {
-                if (TradeItemsConfig.TryGetValue(trader.m_items[i].m_prefab.name, out var traderItem))
+                if (TradeItemsConfig.TryGetValue(Localization.instance.Localize(trader.m_items[i].m_prefab.m_itemData.m_shared.m_name).Replace(" ", string.Empty), out var traderItem))
                 {
-                    int basePrice = (int)traderItem.configEntries["purchaseprice"].DefaultValue;
+                    int basePrice = (int)traderItem.configEntries["purchaseprice"].BoxedValue;
                     float fluctuation = basePrice * fluctuationScale;
-                    trader.m_items[i].m_price = Mathf.CeilToInt(basePrice + UnityEngine.Random.Range(-fluctuation, fluctuation));
+                    traderItem.configEntries["purchaseprice"].BoxedValue = Mathf.CeilToInt(basePrice + UnityEngine.Random.Range(-fluctuation, fluctuation));
                 }
             }
         }
