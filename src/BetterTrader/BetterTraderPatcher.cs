@@ -74,7 +74,7 @@ namespace BetterTrader
         {
             List<CodeInstruction> codeInstructions = new List<CodeInstruction>(instructions);
             codeInstructions.RemoveRange(6, 8);
-            return codeInstructions.AsEnumerable();
+            return codeInstructions;
         }
 
         //OnDestroy
@@ -190,7 +190,7 @@ namespace BetterTrader
                     itemElement.buttonAction = () => { OnClickTraderItem(itemElement, traderItem.itemDrop); };
                     itemElements.Add(itemElement);
 
-                    hasItemToRepair = hasItemToRepair || traderItem.itemDrop.m_itemData.m_shared.m_canBeReparied ? true : hasItemToRepair;
+                    hasItemToRepair = hasItemToRepair || traderItem.itemDrop.m_itemData.m_shared.m_canBeReparied;
                     if (traderItem.itemDrop.m_itemData.m_shared.m_canBeReparied && item.m_durability < traderItem.itemDrop.m_itemData.m_shared.m_maxDurability)
                         repairAllCost += traderItem.configEntries.TryGetValue("repaircost", out var repairCost) ? (int)repairCost.BoxedValue : 0;
                 }
@@ -257,7 +257,7 @@ namespace BetterTrader
                     TraderRepairButtonUITooltip.m_text = string.Format("Cannot afford to repair! Costs {0}c to repair.", repairCost);
             }
             else
-                TraderRepairButtonUITooltip.m_text = $"This is not an item than can be repaired!";
+                TraderRepairButtonUITooltip.m_text = "This is not an item than can be repaired!";
         }
 
         [HarmonyReversePatch]
@@ -352,10 +352,10 @@ namespace BetterTrader
             List<CodeInstruction> codeInstructions = new List<CodeInstruction>(instructions);
             for (int i = 0; i < codeInstructions.Count; i++)
             {
-                if (codeInstructions[i].opcode == OpCodes.Ldarg_0 && codeInstructions[i+1].opcode == OpCodes.Call && codeInstructions[i+1].operand as System.Reflection.MethodInfo == AccessTools.Method("StoreGui:FillList", null, null))
+                if (codeInstructions[i].opcode == OpCodes.Ldarg_0 && codeInstructions[i+1].opcode == OpCodes.Call && codeInstructions[i+1].operand as System.Reflection.MethodInfo == AccessTools.Method("StoreGui:FillList"))
                     codeInstructions.RemoveRange(i, 2);
             }
-            return codeInstructions.AsEnumerable();
+            return codeInstructions;
         }
 
         //UpdateSellButton
