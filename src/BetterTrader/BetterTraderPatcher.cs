@@ -297,10 +297,10 @@ namespace BetterTrader
         [HarmonyPatch(nameof(StoreGui.UpdateBuyButton)), HarmonyPrefix]
         static bool UpdateBuyButtonPrefix(StoreGui __instance, Trader.TradeItem ___m_selectedItem)
         {
-            ItemElementUI itemElement = ItemElementUI.CurrentItemElement;
+            ItemElementUI itemElementUI = ItemElementUI.CurrentItemElement;
             var tooltip = __instance.m_buyButton.GetComponent<UITooltip>();
             tooltip.m_text = "";
-            if (!itemElement || selectedItemElement == null)
+            if (!itemElementUI || selectedItemElement == null)
             {
                 __instance.m_buyButton.interactable = false;
                 return false;
@@ -371,7 +371,7 @@ namespace BetterTrader
         [HarmonyPatch(nameof(StoreGui.SellItem)), HarmonyPrefix]
         static bool SellItemPrefix(StoreGui __instance, Trader ___m_trader)
         {
-            ItemElementUI itemElement = ItemElementUI.CurrentItemElement;
+            ItemElementUI itemElementUI = ItemElementUI.CurrentItemElement;
 
             ItemDrop.ItemData item = selectedItemElement?.itemData;
             if (item == null)
@@ -403,7 +403,7 @@ namespace BetterTrader
                 else
                 {
                     selectedItemElement.tradeAmount = item.m_stack;
-                    itemElement.Initialize(selectedItemElement);
+                    itemElementUI.Initialize(selectedItemElement);
                 }
 
                 Gogan.LogEvent("Game", "SoldItem", itemName, 0L);
