@@ -362,7 +362,7 @@ namespace BetterTrader
         [HarmonyPatch(nameof(StoreGui.UpdateSellButton)), HarmonyPrefix]
         static bool UpdateSellButtonPrefix(StoreGui __instance)
         {
-            __instance.m_sellButton.interactable = selectedItemElement != null && selectedItemElement.type == ItemElementTypes.Player && selectedItemElement.tradeAmount > 0 && (!(bool)GeneralConfigurations["traderhascoins"].BoxedValue || !(Trader_Patches.traderCoins < selectedItemElement.price * selectedItemElement.tradeAmount));
+            __instance.m_sellButton.interactable = selectedItemElement != null && selectedItemElement.type == ItemElementTypes.Player && selectedItemElement.tradeAmount > 0 && (!(bool)GeneralConfigurations["TraderHasCoins"].BoxedValue || !(Trader_Patches.traderCoins < selectedItemElement.price * selectedItemElement.tradeAmount));
             var tooltip = __instance.m_sellButton.GetComponentInChildren<UITooltip>();
             tooltip.m_text = "";
             return false;
@@ -381,7 +381,7 @@ namespace BetterTrader
             int price = selectedItemElement.price;
             int itemStack = selectedItemElement.tradeAmount;
             int priceOfItemStack = itemStack * price;
-            bool traderHasCoins = (bool)GeneralConfigurations["traderhascoins"].BoxedValue;
+            bool traderHasCoins = (bool)GeneralConfigurations["TraderHasCoins"].BoxedValue;
             if ((!traderHasCoins || Trader_Patches.traderCoins >= priceOfItemStack) && playerInventory.RemoveItem(item, itemStack))
             {
                 playerInventory.AddItem(__instance.m_coinPrefab.gameObject.name, priceOfItemStack, __instance.m_coinPrefab.m_itemData.m_quality, __instance.m_coinPrefab.m_itemData.m_variant, 0L, "");
