@@ -347,7 +347,7 @@ namespace BetterTrader
 
         [HarmonyTranspiler]
         [HarmonyPatch(nameof(StoreGui.BuySelectedItem))]
-        static IEnumerable<CodeInstruction> Transpiler(IEnumerable<CodeInstruction> instructions)
+        static IEnumerable<CodeInstruction> BuySelectedItemTranspiler(IEnumerable<CodeInstruction> instructions)
         {
             List<CodeInstruction> codeInstructions = new List<CodeInstruction>(instructions);
             for (int i = 0; i < codeInstructions.Count; i++)
